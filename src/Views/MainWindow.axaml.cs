@@ -1,0 +1,5 @@
+using Avalonia.Controls;
+
+namespace TelviRix.Views;
+
+public partial class MainWindow : Window;
