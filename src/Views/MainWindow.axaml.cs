@@ -2,4 +2,7 @@ using Avalonia.Controls;
 
 namespace TelviRix.Views;
 
-public partial class MainWindow : Window;
+public partial class MainWindow : Window
+{
+    public MainWindow() => InitializeComponent();
+}
