@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 
 namespace TelviRix.Core;
@@ -46,7 +47,8 @@ public sealed class LicenseService
         Answer? answer;
         try
         {
-            using var response = await Http.PostAsJsonAsync(server + "/check", new { code });
+            using var response = await Http.PostAsync(server + "/check",
+                new StringContent(JsonSerializer.Serialize(new { code }), Encoding.UTF8, "application/json"));
             response.EnsureSuccessStatusCode();
             answer = await response.Content.ReadFromJsonAsync<Answer>(JsonSerializerOptions.Web);
         }

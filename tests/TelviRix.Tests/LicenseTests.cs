@@ -23,6 +23,8 @@ public class LicenseTests
             Assert.True(vm.CanEnterLicense);
             Assert.Equal("This licence code is not valid.", vm.LicenseMessage);
             Assert.Equal("ABCD-1234", vm.LicenseInput);
+            server.Kill();
+            Assert.Contains("check of a 9-character code", server.StandardOutput.ReadToEnd());
         }
         finally { server.Kill(); }
     }

@@ -100,7 +100,7 @@ public static class TestEnv
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        var server = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(Repo, "stubs", "license-server.py"), port.ToString() } })!;
+        var server = Process.Start(new ProcessStartInfo("python3") { RedirectStandardOutput = true, ArgumentList = { Path.Combine(Repo, "stubs", "license-server.py"), port.ToString() } })!;
         for (var i = 0; i < 100; i++)
         {
             try { using var c = new TcpClient("127.0.0.1", port); break; }
