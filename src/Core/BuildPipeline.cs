@@ -250,8 +250,7 @@ public sealed class BuildPipeline(Action<string> log, Action<int, int, string> s
         using var process = new Process { StartInfo = psi };
         process.OutputDataReceived += (_, e) => OnLine(e.Data);
         process.ErrorDataReceived += (_, e) => OnLine(e.Data);
-        try { process.Start(); }
-        catch (Exception ex) { throw new InvalidOperationException($"{name} could not be started: {ex.Message}", ex); }
+        process.Start();
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         try { await process.WaitForExitAsync(token); }
