@@ -45,7 +45,7 @@ public class StartTests
     [Fact]
     public void Java_problem_names_the_missing_tool_and_folder()
     {
-        TestEnv.NewViewModel();
+        JavaLocator.AutoDetect();
         var (jre, jdk) = (JavaLocator.JreBin, JavaLocator.JdkBin);
         var empty = TestEnv.NewDir();
         try
