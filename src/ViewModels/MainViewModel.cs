@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -24,7 +23,7 @@ public partial class MainViewModel : ObservableObject
     private readonly StringBuilder _log = new();
     private readonly Stopwatch _elapsed = new();
     private CancellationTokenSource? _cts;
-    private Func<System.Threading.Tasks.Task>? _afterManifest;
+    private Func<Task>? _afterManifest;
 
     public Func<string, string[], Task<string?>>? PickFile { get; set; }
     public Func<string, Task<string?>>? PickFolder { get; set; }
@@ -345,7 +344,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private Task CreateManifestAsync() => OpenManifestDialogAsync(null);
 
-    private async Task OpenManifestDialogAsync(Func<System.Threading.Tasks.Task>? then)
+    private async Task OpenManifestDialogAsync(Func<Task>? then)
     {
         if (!RequireApk() || !RequireJava())
             return;
@@ -363,8 +362,8 @@ public partial class MainViewModel : ObservableObject
         MvTargetSdk = values.TargetSdk;
         // The min SDK is raised to the library's floor. With an apk value of 19 and a library
         // MinSdk of 21, the dialog shows 21. A non-numeric apk value is shown unchanged.
-        MvMinSdk = Library.MinSdk is { } lock0 && int.TryParse(values.MinSdk, out var apk) && apk < lock0
-            ? lock0.ToString()
+        MvMinSdk = Library.MinSdk is { } libraryMinSdk && int.TryParse(values.MinSdk, out var apk) && apk < libraryMinSdk
+            ? libraryMinSdk.ToString()
             : values.MinSdk;
         DialogError = "";
         // The continuation runs only after a confirmed manifest; CloseDialogs discards it.
@@ -390,7 +389,7 @@ public partial class MainViewModel : ObservableObject
             DialogError = problem;
             return;
         }
-        Func<System.Threading.Tasks.Task>? then;
+        Func<Task>? then;
         try
         {
             // Manifest creation runs synchronously here with no step reporting and no
@@ -551,7 +550,7 @@ public partial class MainViewModel : ObservableObject
 
     // ------------------------------------------------------------------ core runner
 
-    private async Task RunAsync(string title, Func<BuildPipeline, System.Threading.Tasks.Task> work, bool quiet = false)
+    private async Task RunAsync(string title, Func<BuildPipeline, Task> work, bool quiet = false)
     {
         // Only one job at a time. A second command while busy returns silently with no message.
         if (IsBusy)
@@ -700,7 +699,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task CopyLogAsync()
+    private async Task CopyLogAsync()
     {
         if (CopyText != null)
             await CopyText(_log.ToString());
