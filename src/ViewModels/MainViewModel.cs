@@ -389,7 +389,6 @@ public partial class MainViewModel : ObservableObject
             DialogError = problem;
             return;
         }
-        Func<Task>? then;
         try
         {
             // Manifest creation runs synchronously here with no step reporting and no
@@ -407,7 +406,7 @@ public partial class MainViewModel : ObservableObject
 
         // Cleared before invoking, so a continuation that reopens the dialog installs its own
         // continuation and never reruns this one.
-        then = _afterManifest;
+        var then = _afterManifest;
         _afterManifest = null;
         if (then != null)
             await then();
@@ -716,14 +715,13 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void OpenOutput()
     {
-        var folder = ToolPaths.BaseDir;
         try
         {
             // ArgumentList passes the folder as one argument even when it contains spaces.
             // Failures to start are ignored.
             var psi = new ProcessStartInfo(OperatingSystem.IsWindows() ? "explorer.exe" : "xdg-open")
             {
-                ArgumentList = { folder },
+                ArgumentList = { ToolPaths.BaseDir },
             };
             Process.Start(psi);
         }
